@@ -750,7 +750,7 @@ namespace HandheldUAVDetectorTool
                                         _SerialPort.Write(packageData, 0, packageData.Length);
                                         while ((DateTime.Now - _UpgradeStartToWait).TotalSeconds < _UpgradePackReplyTimeout)
                                         {
-                                            if (_UpgradeStatus == 3 || _UpgradeDataPackageIndex == i)
+                                            if (_UpgradeStatus == 3 && _UpgradeDataPackageIndex == i)
                                             {
                                                 break;
                                             }
