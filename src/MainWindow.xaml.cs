@@ -126,7 +126,10 @@ namespace HandheldUAVDetectorTool
                             {
                                 this.cboCom.SelectedIndex = -1;
                             }
-                            this.Open();
+                            if (_SerialPort == null || !_SerialPort.IsOpen)
+                            {
+                                this.Open();
+                            }
                         });
                     }
                 });
