@@ -237,6 +237,16 @@ namespace HandheldUAVDetectorTool
                     _ReceiveBuffer.Add(0x0a);
                     ProcessData();
                 }
+                else
+                {
+                    _ReceiveBuffer.AddRange(pendingReceivedDataBytes);
+                    ProcessData();
+                }
+            }
+            else
+            {
+                _ReceiveBuffer.AddRange(pendingReceivedDataBytes);
+                ProcessData();
             }
         }
         private void ProcessData()
