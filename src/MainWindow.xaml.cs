@@ -664,7 +664,15 @@ namespace HandheldUAVDetectorTool
                 return;
             }
 
-            string snstring = Decrypt(System.IO.File.ReadAllText(filePath));
+            string snstring = string.Empty;
+            try
+            {
+                snstring = Decrypt(System.IO.File.ReadAllText(filePath));
+            }
+            catch
+            {
+
+            }
             tbkProgress.Text = "Checking SN ......";
             Thread.Sleep(500);
             if (string.IsNullOrEmpty(snstring))
