@@ -1169,7 +1169,6 @@ namespace HandheldUAVDetectorTool
                 buffer.Add(0x0d);
                 buffer.Add(0x0a);
                 await _SerialPort.WriteAsync(buffer.ToArray(), 0, buffer.Count);
-                await _SerialPort.WriteAsync(buffer.ToArray(), 0, buffer.Count);
             }
             else
             {
