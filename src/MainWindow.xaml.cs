@@ -574,10 +574,10 @@ namespace HandheldUAVDetectorTool
         }
         private void btnUpgrade_Click(object sender, RoutedEventArgs e)
         {
-            string data = string.Empty;
-            string filePath = string.Empty;
+            string originalFilePath = string.Empty;
+            string snfile = string.Empty;
+            string snfilename = string.Empty;
             string originalFilename = string.Empty;
-            string newaddFilename = string.Empty;
             tbkProgress.Text = "Extracting files......";
             try
             {
@@ -596,15 +596,15 @@ namespace HandheldUAVDetectorTool
                                 {
                                     if (Path.GetExtension(z.Name) == ".txt")
                                     {
-                                        originalFilename = z.Name;
+                                        snfilename = z.Name;
 
-                                        filePath = GetEntryPath(tempFolder, originalFilename);
-                                        if (File.Exists(filePath))
+                                        snfile = GetEntryPath(tempFolder, snfilename);
+                                        if (File.Exists(snfile))
                                         {
-                                            File.Delete(filePath);
+                                            File.Delete(snfile);
                                         }
 
-                                        using (FileStream fs = File.Create(filePath))
+                                        using (FileStream fs = File.Create(snfile))
                                         {
                                             using (Stream s = zfile.GetInputStream(z))
                                             {
@@ -619,15 +619,15 @@ namespace HandheldUAVDetectorTool
                                     }
                                     else
                                     {
-                                        newaddFilename = z.Name;
+                                        originalFilename = z.Name;
 
-                                        data = GetEntryPath(tempFolder, newaddFilename);
-                                        if (File.Exists(data))
+                                        originalFilePath = GetEntryPath(tempFolder, originalFilename);
+                                        if (File.Exists(originalFilePath))
                                         {
-                                            File.Delete(data);
+                                            File.Delete(originalFilePath);
                                         }
 
-                                        using (FileStream fs = File.Create(data))
+                                        using (FileStream fs = File.Create(originalFilePath))
                                         {
                                             using (Stream s = zfile.GetInputStream(z))
                                             {
@@ -648,7 +648,7 @@ namespace HandheldUAVDetectorTool
                             throw new Exception("Invalid file.");
                         }
                     }
-                    if (string.IsNullOrEmpty(originalFilename) || string.IsNullOrEmpty(newaddFilename))
+                    if (string.IsNullOrEmpty(snfilename) || string.IsNullOrEmpty(originalFilename))
                     {
                         throw new Exception("Files not found.");
                     }
@@ -667,7 +667,7 @@ namespace HandheldUAVDetectorTool
             string snstring = string.Empty;
             try
             {
-                snstring = Decrypt(System.IO.File.ReadAllText(filePath));
+                snstring = Decrypt(System.IO.File.ReadAllText(snfile));
             }
             catch
             {
@@ -713,7 +713,7 @@ namespace HandheldUAVDetectorTool
                 }
                 else
                 {
-                    var allData = File.ReadAllBytes(data).ToList();
+                    var allData = File.ReadAllBytes(originalFilePath).ToList();
                     _UpgradeDataPackageCount = allData.Count % 288 == 0 ? allData.Count / 288 : allData.Count / 288 + 1;
                     _UpgradeDataPackageIndex = -1;
                     _UpgradeStatus = 0;
@@ -1019,9 +1019,9 @@ namespace HandheldUAVDetectorTool
                     if (System.IO.File.Exists(this.tbxProcessedFilePath.Text))
                     {
 
-                        string filePath = string.Empty;
+                        string snfile = string.Empty;
+                        string snfilename = string.Empty;
                         string originalFilename = string.Empty;
-                        string newaddFilename = string.Empty;
                         using (ZipFile zfile = new ZipFile(this.tbxProcessedFilePath.Text))
                         {
                             zfile.Password = "ZIP_PASSWORD_PLACEHOLDER";
@@ -1033,15 +1033,15 @@ namespace HandheldUAVDetectorTool
                                     {
                                         if (Path.GetExtension(z.Name) == ".txt")
                                         {
-                                            originalFilename = z.Name;
+                                            snfilename = z.Name;
 
-                                            filePath = GetEntryPath(tempFolder, originalFilename);
-                                            if (File.Exists(filePath))
+                                            snfile = GetEntryPath(tempFolder, snfilename);
+                                            if (File.Exists(snfile))
                                             {
-                                                File.Delete(filePath);
+                                                File.Delete(snfile);
                                             }
 
-                                            using (FileStream fs = File.Create(filePath))
+                                            using (FileStream fs = File.Create(snfile))
                                             {
                                                 using (Stream s = zfile.GetInputStream(z))
                                                 {
@@ -1056,15 +1056,15 @@ namespace HandheldUAVDetectorTool
                                         }
                                         else
                                         {
-                                            newaddFilename = z.Name;
+                                            originalFilename = z.Name;
 
-                                            string newaddFilePath = GetEntryPath(tempFolder, newaddFilename);
-                                            if (File.Exists(newaddFilePath))
+                                            string originalFilePath = GetEntryPath(tempFolder, originalFilename);
+                                            if (File.Exists(originalFilePath))
                                             {
-                                                File.Delete(newaddFilePath);
+                                                File.Delete(originalFilePath);
                                             }
 
-                                            using (FileStream fs = File.Create(newaddFilePath))
+                                            using (FileStream fs = File.Create(originalFilePath))
                                             {
                                                 using (Stream s = zfile.GetInputStream(z))
                                                 {
@@ -1085,12 +1085,12 @@ namespace HandheldUAVDetectorTool
                                 throw new Exception("Invalid file.");
                             }
                         }
-                        if (string.IsNullOrEmpty(originalFilename) || string.IsNullOrEmpty(newaddFilename))
+                        if (string.IsNullOrEmpty(snfilename) || string.IsNullOrEmpty(originalFilename))
                         {
                             throw new Exception("Files not found.");
                         }
 
-                        string snLit = Decrypt(System.IO.File.ReadAllText(filePath));
+                        string snLit = Decrypt(System.IO.File.ReadAllText(snfile));
 
                         System.Windows.MessageBox.Show("SN List:" + snLit);
                     }
