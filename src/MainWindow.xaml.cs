@@ -199,9 +199,9 @@ namespace HandheldUAVDetectorTool
                 }
             }
         }
-        private bool OpenPort(string com, int baudate)
+        private bool OpenPort(string com, int baudrate)
         {
-            _SerialPort = new SerialPortStream(com, baudate);
+            _SerialPort = new SerialPortStream(com, baudrate);
             _SerialPort.DataReceived += _SerialPort_DataReceived;
             try
             {
@@ -398,11 +398,11 @@ namespace HandheldUAVDetectorTool
                         }
                         else if ((_UpgradeStatus == 2 || _UpgradeStatus == 3) && _UpgradeDataPackageIndex < _UpgradeDataPackageCount - 1)
                         {
-                            byte[] attr = new byte[16];
-                            FILE_DATA_RECEIVED_PACKAGE.CopyTo(attr, 0);
-                            attr[9] = (byte)(_UpgradeDataPackageIndex + 1);
-                            attr[14] = XOR(attr, 0, 14);
-                            if (Contains(message.ToArray(), attr))
+                            byte[] fileDataReceivedPackage = new byte[16];
+                            FILE_DATA_RECEIVED_PACKAGE.CopyTo(fileDataReceivedPackage, 0);
+                            fileDataReceivedPackage[9] = (byte)(_UpgradeDataPackageIndex + 1);
+                            fileDataReceivedPackage[14] = XOR(fileDataReceivedPackage, 0, 14);
+                            if (Contains(message.ToArray(), fileDataReceivedPackage))
                             {
                                 _UpgradeStatus = 3;
                                 _UpgradeDataPackageIndex++;
@@ -1090,9 +1090,9 @@ namespace HandheldUAVDetectorTool
                             throw new Exception("Files not found.");
                         }
 
-                        string snLit = Decrypt(System.IO.File.ReadAllText(snfile));
+                        string snList = Decrypt(System.IO.File.ReadAllText(snfile));
 
-                        System.Windows.MessageBox.Show("SN List:" + snLit);
+                        System.Windows.MessageBox.Show("SN List:" + snList);
                     }
                     else
                     {
@@ -1148,10 +1148,10 @@ namespace HandheldUAVDetectorTool
             aes.Key = key.GetBytes(aes.KeySize / 8);
             aes.IV = key.GetBytes(aes.BlockSize / 8);
 
-            ICryptoTransform encryptor = aes.CreateDecryptor();
+            ICryptoTransform decryptor = aes.CreateDecryptor();
 
             MemoryStream ms = new MemoryStream();
-            CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
+            CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Write);
 
             cs.Write(cypherBytes, 0, cypherBytes.Length);
             cs.Close();
