@@ -298,7 +298,6 @@ namespace HandheldUAVDetectorTool
             if (Regex.IsMatch(messageStr, @"^[FSML]\d{1,3}:"))
             {
                 string t = messageStr.Substring(0, 1);
-                int count = int.Parse(messageStr.Substring(1, messageStr.IndexOf(':', 0) - 1));
                 List<string> frequencies = messageStr.Substring(messageStr.IndexOf(':', 0) + 1).Split(',').ToList();
                 RunOnUIThread(() =>
                 {
@@ -961,18 +960,6 @@ namespace HandheldUAVDetectorTool
             string v = tbxSNRange.Text;
             if (Regex.IsMatch(v, @"^[0-9]{6}([-]?[0-9]{6})?$"))
             {
-                string start = string.Empty;
-                string end = string.Empty;
-                if (v.Contains("-"))
-                {
-                    start = v.Split('-')[0];
-                    end = v.Split('-')[1];
-                }
-                else
-                {
-                    start = v;
-                    end = v;
-                }
                 lbSN.Items.Add(new ListBoxItem() { Content = v });
                 tbxSNRange.Text = "";
             }
