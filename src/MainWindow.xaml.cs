@@ -498,7 +498,7 @@ namespace HandheldUAVDetectorTool
 
                 for (int i = 0; i < 12; i += 2)
                 {
-                    buffer.Add(Convert.ToByte(Convert.ToString(Convert.ToInt32(dt.Substring(i, 2), 16), 10)));
+                    buffer.Add(Convert.ToByte(dt.Substring(i, 2), 16));
                 }
                 buffer.Add(0x23);
 
