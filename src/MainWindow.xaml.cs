@@ -1116,8 +1116,7 @@ namespace HandheldUAVDetectorTool
             cs.Write(plainBytes, 0, plainBytes.Length);
             cs.Close();
 
-            string resultBase64String = Convert.ToBase64String(ms.ToArray());
-            return resultBase64String;
+            return Convert.ToBase64String(ms.ToArray());
         }
 
         public static string Decrypt(string input)
@@ -1143,8 +1142,7 @@ namespace HandheldUAVDetectorTool
             cs.Write(cypherBytes, 0, cypherBytes.Length);
             cs.Close();
             byte[] data = ms.ToArray();
-            string result = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
-            return result;
+            return System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
         }
 
         private async void btnQuerFreqS_Click(object sender, RoutedEventArgs e)
